@@ -255,7 +255,7 @@ public class ScanController : ControllerBase
             if (!string.IsNullOrEmpty(id))
             {
                 string[] filesToDelete = Directory.GetFiles(tempScanPath, (id.IndexOf('=') < 0 ? id : id.Substring(0, id.IndexOf('=')))  + "*");
-                foreach (var file in filesToDelete)
+                foreach (var file in filesToDelete.Where(f => Path.GetFileName(f).Split('=')[0] == id.Split('=')[0]))
                 {
                     System.IO.File.Delete(file);
                 }
@@ -266,7 +266,7 @@ public class ScanController : ControllerBase
                 foreach(var item in ids)
                 {
                     string[] filesToDelete = Directory.GetFiles(tempScanPath, (item.IndexOf('=') < 0 ? item : item.Substring(0, item.IndexOf('=')))  + "*");
-                    foreach (var file in filesToDelete)
+                    foreach (var file in filesToDelete.Where(f => Path.GetFileName(f).Split('=')[0] == item.Split('=')[0]))
                     {
                         System.IO.File.Delete(file);
                     }

@@ -46,6 +46,14 @@ namespace ScanService.Tests
 
         private bool Exists(string id) => File.Exists(Path.Combine(_factory.TempPath, id));
 
+        // The id that leads to a copy of the page in a folder beside the temp folder.
+        private string CopyOutside(string page)
+        {
+            string outside = Path.Combine(Directory.CreateTempSubdirectory("outside").FullName, "page");
+            File.Copy(Path.Combine(_factory.TempPath, page), outside);
+            return Path.GetRelativePath(_factory.TempPath, outside);
+        }
+
         [Fact]
         public async Task Thumbnail_Is300PxWideInThePagesProportion()
         {
@@ -64,6 +72,7 @@ namespace ScanService.Tests
         {
             string page = (await ScanFeeder("Png"))[0];
             string path = Path.Combine(_factory.TempPath, page);
+            string outside = CopyOutside(page);
             // A mark in the top left corner shows which way the page turns.
             int mark = Color.Magenta.ToArgb();
             Bitmap marked;
@@ -87,6 +96,8 @@ namespace ScanService.Tests
 
             Assert.Equal((400, "Отсутствует идентификатор сессии сканирования"), await Post("rotatepage", "{\"Angle\":90}"));
             Assert.Equal((400, "Не найден файл результата сканирования"), await Post("rotatepage", "{\"Id\":[\"missing\"],\"Angle\":90}"));
+            Assert.Equal((400, "Не найден файл результата сканирования"), await Post("rotatepage", $"{{\"Id\":[\"{outside}\"],\"Angle\":90}}"));
+            Assert.True(Exists(outside));
         }
 
         [Fact]
@@ -125,6 +136,7 @@ namespace ScanService.Tests
             }
 
             Assert.Equal(400, (await Post("getresult", request("Pdf", pages[0], "missing"))).Status);
+            Assert.Equal(400, (await Post("getresult", request("Pdf", CopyOutside(pages[0])))).Status);
         }
 
         [Fact]

@@ -83,12 +83,12 @@ public class ScanController : ControllerBase
             _logger.LogInformation("getting a thumbnail");
             var path1 = Path.Combine(tempScanPath, id);
             _logger.LogInformation($"path = {path1}");
-            Image image = System.Drawing.Image.FromFile(path1);
+            using Image image = System.Drawing.Image.FromFile(path1);
 
             int thumbnailWidth = 300;
             // new height based on aspect ratio of original image
             int thumbnailHeight = thumbnailWidth * image.Height / image.Width;
-            Image thumbnail = image.GetThumbnailImage(thumbnailWidth, thumbnailHeight, null, IntPtr.Zero);
+            using Image thumbnail = image.GetThumbnailImage(thumbnailWidth, thumbnailHeight, null, IntPtr.Zero);
 
             _logger.LogInformation("got the thumbnail");
             MemoryStream ms = new MemoryStream();

@@ -37,7 +37,7 @@ namespace ScanService.Helpers
                 using var document = new PdfDocument();
                 foreach (var img in imgs)
                 {
-                    using XImage image = XImage.FromStream(Encode(Path.Combine(tempPath, img), format, quality));
+                    using XImage image = XImage.FromStream(Encode(Path.Combine(tempPath, Path.GetFileName(img)), format, quality));
                     PdfPage page = document.AddPage();
                     page.Width = XUnit.FromPoint(image.PointWidth);
                     page.Height = XUnit.FromPoint(image.PointHeight);
@@ -55,7 +55,7 @@ namespace ScanService.Helpers
                 for (int i = 0; i < imgs.Count; i++)
                 {
                     using Stream entry = zip.CreateEntry($"{docName}_{i + 1}.{ext}").Open();
-                    Encode(Path.Combine(tempPath, imgs[i]), format, quality).CopyTo(entry);
+                    Encode(Path.Combine(tempPath, Path.GetFileName(imgs[i])), format, quality).CopyTo(entry);
                 }
             }
             return new FileContentResult(output.ToArray(), "application/zip") { FileDownloadName = docName + ".zip" };

@@ -13,7 +13,7 @@ namespace ScanService.Helpers
         public static string RotatePage(string tempPath, string id, int angle)
         {
             string path = Path.Combine(tempPath, id);
-            if (!File.Exists(path))
+            if (Path.GetFileName(id) != id || !File.Exists(path))
                 return null;
 
             string newName = id.Split('=')[0] + "=" + Guid.NewGuid().ToString("N");

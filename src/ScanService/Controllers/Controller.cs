@@ -29,7 +29,7 @@ public class ScanController : ControllerBase
     private IMemoryCache _cache;
     private readonly string tempScanPath;
     private readonly string version;
-    private readonly string versionAsse;
+    private readonly string assemblyVersion;
 
     private const int SANE_STATUS_INVAL = 4;
     public ScanController(ILogger<ScanController> logger, IConfiguration configuration, IMemoryCache cache)
@@ -39,10 +39,10 @@ public class ScanController : ControllerBase
 
         tempScanPath = configuration["TempPath"];
         version = configuration["Version"];
-        versionAsse = configuration["VersionAsse"];
+        assemblyVersion = configuration["VersionAsse"];
 
         _logger.LogInformation("tempPath is '" + tempScanPath + "'");
-        _logger.LogInformation("version is '" + versionAsse + "'");
+        _logger.LogInformation("version is '" + assemblyVersion + "'");
         try
         {
             if (!Directory.Exists(tempScanPath))
@@ -66,7 +66,7 @@ public class ScanController : ControllerBase
     {
         try
         {
-            return Ok(new { version = version, assembly = versionAsse });
+            return Ok(new { version = version, assembly = assemblyVersion });
         }
         catch (Exception ex)
         {
@@ -81,9 +81,9 @@ public class ScanController : ControllerBase
         try
         {
             _logger.LogInformation("getting a thumbnail");
-            var path1 = Path.Combine(tempScanPath, id);
-            _logger.LogInformation($"path = {path1}");
-            using Image image = System.Drawing.Image.FromFile(path1);
+            var path = Path.Combine(tempScanPath, id);
+            _logger.LogInformation($"path = {path}");
+            using Image image = System.Drawing.Image.FromFile(path);
 
             int thumbnailWidth = 300;
             // new height based on aspect ratio of original image
@@ -237,7 +237,7 @@ public class ScanController : ControllerBase
     {
         try
         {
-            DeleteOldimages();
+            DeleteOldImages();
             return Ok();
         }
         catch (Exception ex)
@@ -282,7 +282,7 @@ public class ScanController : ControllerBase
 
     [HttpGet]
     [Route("getsourcelist")]
-    public async Task<IActionResult> GetResourceList()
+    public async Task<IActionResult> GetSourceList()
     {
         var settings = await SettingsHelper.GetSettingsModelDtoAsync();
         if (settings.Type == SourceListType.Preset)
@@ -335,8 +335,8 @@ public class ScanController : ControllerBase
         ScannerParams? sp = scanners.FirstOrDefault(x => settings.SourceName.Contains(x.Name, StringComparison.OrdinalIgnoreCase));
         if (sp == null)
         {
-            Regex eskl_re = new Regex("escl:http.*:\\/\\/[\\d.:]{10,}");
-            if (!eskl_re.IsMatch(settings.SourceName))
+            Regex esclRegex = new Regex("escl:http.*:\\/\\/[\\d.:]{10,}");
+            if (!esclRegex.IsMatch(settings.SourceName))
             {
                 _logger.LogInformation("get specific options");
                 scanner.GetSpecificOptions(out string output);
@@ -344,19 +344,19 @@ public class ScanController : ControllerBase
                 {
                     throw new Exception("Scanner not available ");
                 }
-            Regex paperSizeRegex = new Regex(@"(?<=--)(?<optName>source|mode|duplex|\w*size) (?<opts>[\w|\s\(\)-/]+)\s\[(?<default>[\w\s]+)]",
+            Regex optionRegex = new Regex(@"(?<=--)(?<optName>source|mode|duplex|\w*size) (?<opts>[\w|\s\(\)-/]+)\s\[(?<default>[\w\s]+)]",
                                              RegexOptions.IgnoreCase);
-                Dictionary<string, string[]> paperSizeList = new Dictionary<string, string[]>();
-                foreach (Match match in paperSizeRegex.Matches(output))
+                Dictionary<string, string[]> optionValues = new Dictionary<string, string[]>();
+                foreach (Match match in optionRegex.Matches(output))
                 {
-                    paperSizeList.Add(match.Groups["optName"].Value, match.Groups["opts"].Value.Split('|'));
+                    optionValues.Add(match.Groups["optName"].Value, match.Groups["opts"].Value.Split('|'));
                     _logger.LogInformation("REGEX: " + match.Groups["optName"].Value + " : " + match.Groups["opts"].Value);
                 }
 
-                if (paperSizeList.Any(x => x.Key.Contains("size", StringComparison.InvariantCultureIgnoreCase)))
+                if (optionValues.Any(x => x.Key.Contains("size", StringComparison.InvariantCultureIgnoreCase)))
                     scanner.Options.Add(new ScannerOption()
                     {
-                        Switch = paperSizeList.First(x => x.Key.Contains("size", StringComparison.InvariantCultureIgnoreCase)).Key,
+                        Switch = optionValues.First(x => x.Key.Contains("size", StringComparison.InvariantCultureIgnoreCase)).Key,
                         CurrentSetting = "A4"
                     });
                 else
@@ -370,9 +370,9 @@ public class ScanController : ControllerBase
                     Switch = "mode",
                     CurrentSetting =
                         settings.Mode == ScanMode.Color
-                            ? paperSizeList["mode"].FirstOrDefault(x => x.ToLower().StartsWith("col"))
-                            : (paperSizeList["mode"].FirstOrDefault(x => x.ToLower().StartsWith("gr"))
-                                ?? paperSizeList["mode"].FirstOrDefault(x => x.ToLower().StartsWith("mono")))
+                            ? optionValues["mode"].FirstOrDefault(x => x.ToLower().StartsWith("col"))
+                            : (optionValues["mode"].FirstOrDefault(x => x.ToLower().StartsWith("gr"))
+                                ?? optionValues["mode"].FirstOrDefault(x => x.ToLower().StartsWith("mono")))
                 });
 
                 if (!settings.UseADF)
@@ -380,7 +380,7 @@ public class ScanController : ControllerBase
                     scanner.Options.Add(new ScannerOption()
                     {
                         Switch = "source",
-                        CurrentSetting = paperSizeList["source"].FirstOrDefault(x => x.ToLower().Contains("lat") || x.ToLower().Contains("table"))
+                        CurrentSetting = optionValues["source"].FirstOrDefault(x => x.ToLower().Contains("lat") || x.ToLower().Contains("table"))
                     });
 
                     scanner.Options.Add(new ScannerOption()
@@ -395,16 +395,16 @@ public class ScanController : ControllerBase
                     switch (settings.ADFMode)
                     {
                         case ADFMode.Single:
-                            scanner.Options.Add(new ScannerOption() { Switch = "source", CurrentSetting = paperSizeList["source"].FirstOrDefault(x => x == "ADF" || x == "DP" || x.ToLower().Contains("feeder")) });
+                            scanner.Options.Add(new ScannerOption() { Switch = "source", CurrentSetting = optionValues["source"].FirstOrDefault(x => x == "ADF" || x == "DP" || x.ToLower().Contains("feeder")) });
                             break;
                         case ADFMode.Duplex:
-                            if (paperSizeList.ContainsKey("duplex"))
+                            if (optionValues.ContainsKey("duplex"))
                             {
-                                scanner.Options.Add(new ScannerOption() { Switch = "source", CurrentSetting = paperSizeList["source"].FirstOrDefault(x => x == "ADF" || x == "DP" || x.ToLower().Contains("feeder")) });
-                                scanner.Options.Add(new ScannerOption() { Switch = "duplex", CurrentSetting = paperSizeList["duplex"][0], ThroughEquals = true });
+                                scanner.Options.Add(new ScannerOption() { Switch = "source", CurrentSetting = optionValues["source"].FirstOrDefault(x => x == "ADF" || x == "DP" || x.ToLower().Contains("feeder")) });
+                                scanner.Options.Add(new ScannerOption() { Switch = "duplex", CurrentSetting = optionValues["duplex"][0], ThroughEquals = true });
                             }
                             else
-                                scanner.Options.Add(new ScannerOption() { Switch = "source", CurrentSetting = paperSizeList["source"].FirstOrDefault(x => x.ToLower().Contains("dupl") || x.ToLower().Contains("2-side")) });
+                                scanner.Options.Add(new ScannerOption() { Switch = "source", CurrentSetting = optionValues["source"].FirstOrDefault(x => x.ToLower().Contains("dupl") || x.ToLower().Contains("2-side")) });
                             break;
                         default:
                             throw new NotImplementedException("Unknown ADFMode at AddSourceType ");
@@ -559,7 +559,7 @@ public class ScanController : ControllerBase
 
 
     }
-    private void DeleteOldimages()
+    private void DeleteOldImages()
     {
         string[] filesToDelete = Directory.GetFiles(tempScanPath);
         foreach (var file in filesToDelete)

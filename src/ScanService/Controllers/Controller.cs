@@ -55,9 +55,6 @@ public class ScanController : ControllerBase
             _logger.LogError($"Невозможно создать временную папку {tempScanPath} : {e.Message}");
             throw e;
         }
-
-        if (_cache is null)
-            _cache = cache;
     }
 
     [HttpGet]
@@ -83,7 +80,7 @@ public class ScanController : ControllerBase
             _logger.LogInformation("getting a thumbnail");
             var path = Path.Combine(tempScanPath, id);
             _logger.LogInformation($"path = {path}");
-            using Image image = System.Drawing.Image.FromFile(path);
+            using Image image = Image.FromFile(path);
 
             int thumbnailWidth = 300;
             // new height based on aspect ratio of original image
@@ -635,6 +632,5 @@ public class ScanController : ControllerBase
         }
     }
 
-
+    #endregion
 }
-#endregion

@@ -28,11 +28,11 @@ namespace ScanService.Helpers
 
             settingsModel.Type = SourceListType.Auto;
 
-            var readText = Newtonsoft.Json.JsonConvert.SerializeObject(settingsModel);
+            var settingsJson = Newtonsoft.Json.JsonConvert.SerializeObject(settingsModel);
 
             try
             {
-                await File.WriteAllTextAsync(ConfigFileName, readText);
+                await File.WriteAllTextAsync(ConfigFileName, settingsJson);
                 return null;
             }
             catch
@@ -46,19 +46,18 @@ namespace ScanService.Helpers
             var settingsModel = await GetSettingsModelDtoAsync();
 
             settingsModel.Type = SourceListType.Preset;
-            settingsModel.Devices = JsonSerializer.Deserialize<List<string>>(request.ToString());
+            settingsModel.Devices = JsonSerializer.Deserialize<List<string>>(request);
 
-            var readText = Newtonsoft.Json.JsonConvert.SerializeObject(settingsModel);
+            var settingsJson = Newtonsoft.Json.JsonConvert.SerializeObject(settingsModel);
 
             try
             {
-                await File.WriteAllTextAsync(ConfigFileName, readText);
+                await File.WriteAllTextAsync(ConfigFileName, settingsJson);
                 return null;
             }
             catch (Exception e)
             {
-                string errorText = $@"При сохранении настроек показа сканеров были ошибки: {e.Message}{Environment.NewLine}InnerException: {e.InnerException?.Message}";
-                return errorText;
+                return $@"При сохранении настроек показа сканеров были ошибки: {e.Message}{Environment.NewLine}InnerException: {e.InnerException?.Message}";
             }
         }
     }

@@ -75,7 +75,7 @@ namespace ScanService.Helpers
                 {
                     ImageCodecInfo jpeg = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
                     using var parameters = new EncoderParameters(1);
-                    parameters.Param[0] = new EncoderParameter(Encoder.Quality, (long)quality);
+                    parameters.Param[0] = new EncoderParameter(Encoder.Quality, quality);
                     image.Save(ms, jpeg, parameters);
                 }
             }

@@ -327,7 +327,7 @@ public class ScanController : ControllerBase
             CurrentSetting = settings.Dpi
         });
 
-        List<ScannerParams> scanners = ScannersSettings.SettingDict;
+        List<ScannerParams> scanners = ScannersSettings.Scanners;
 
         ScannerParams? sp = scanners.FirstOrDefault(x => settings.SourceName.Contains(x.Name, StringComparison.OrdinalIgnoreCase));
         if (sp == null)

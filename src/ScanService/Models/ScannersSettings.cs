@@ -5,7 +5,7 @@ namespace ScanService.Models
     // Scanners whose SANE option values differ from the usual ones.
     public static class ScannersSettings
     {
-        public static List<ScannerParams> SettingDict { get; } = new List<ScannerParams>
+        public static List<ScannerParams> Scanners { get; } = new List<ScannerParams>
         {
             new ScannerParams
             {
